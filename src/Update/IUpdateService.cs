@@ -1,0 +1,18 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using System.Threading.Tasks;
+
+namespace TorroRia.Update
+{
+    public interface IUpdateService
+    {
+        //GetInstallerModelAsync
+        Task<InstallerModel> GetInstallerModelAsync(InstallerUpdateViewModel installerModel, System.Threading.CancellationToken cancellationToken);
+
+        //UpdateAsync an installer
+        Task<Sdk.InstallResult> UpdateAsync(InstallerUpdateViewModel installerModel, System.Threading.CancellationToken cancellationToken);
+
+        //DownloadAsync
+        Task<bool> DownloadAsync(InstallerUpdateViewModel installerModel, System.Threading.CancellationToken cancellationToken);
+    }
+}
