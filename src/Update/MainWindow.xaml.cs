@@ -97,7 +97,7 @@ namespace TorroRia.Update
                     switch (response.Status)
                     {
                         case PackageStatus.Upgradable:
-                        case PackageStatus.NotInstalled:
+                        case PackageStatus.Available:
                             var langPrefix = CommonUtils.GetLanguagePrefix(_language);
                             // With a prefix "en", the folder would be "en-Installer" under the x86
                             // program files directory.

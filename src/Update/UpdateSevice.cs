@@ -251,7 +251,7 @@ public partial class UpdateSevice : IUpdateService
                 using (var stream = entry.Open())
                 {
                     var nugetPackage = PackageMetadata.Load(stream);
-                    if (nugetPackage.PackageType != SdxType.Installer)
+                    if (nugetPackage.PackageType != PackageMetadata.SdxPackageTypes.Install)
                     {
                         var directory = new DirectoryInfo(destDirectoryName);
                         if (!directory.Exists)
@@ -306,7 +306,7 @@ public partial class UpdateSevice : IUpdateService
                     CommonUtils.WriteInstallRegisInfo(installerModel.NewVersion, installerModel.ExecutablePath, Lang.Culture.Name, "SnapDevelop", installerModel.Id);
                     //6.write uninstall info
                     
-                    CommonUtils.WriteUnRegisInfo(installerModel.NewVersion, Lang.Installer_Update_Title, installerModel.Id, installerModel.InstallSize, installerModel.ExecutablePath, Lang.INSTALL_PRODUCT_PUBLISHER);
+                    WriteUnRegisInfo(installerModel);
                     return true;
                 }
                 catch (Exception e)
@@ -537,7 +537,7 @@ public partial class UpdateSevice : IUpdateService
                     using (var stream = entry.Open())
                     {
                         var nugetPackage = PackageMetadata.Load(stream);
-                        if (nugetPackage.PackageType != SdxType.Installer)
+                        if (nugetPackage.PackageType != PackageMetadata.SdxPackageTypes.Install)
                         {
                             var nuspecPath = Path.Combine(directory.FullName, nugetPackage.Id + ".sdxmanifest");
                             EnsureInsideDirectory(directory.FullName, nuspecPath);
