@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 
 namespace TorroRia.Sdk
@@ -306,9 +307,9 @@ namespace TorroRia.Sdk
 
                 if (XmlUtils.TryFindElement(metaNode, "packageTypes", out XmlElement packageTypesNode))
                 {
-                    foreach (var node in packageTypesNode.ChildNodes)
+                    foreach (var node in packageTypesNode.ChildNodes.OfType<XmlElement>())
                     {
-                        var name = XmlUtils.GetAttributeValue((XmlElement)node, "name");
+                        var name = XmlUtils.GetAttributeValue(node, "name");
 
                         if (name.StartsWith(PackageTypesConstants.SDSDK))
                         {
@@ -335,7 +336,7 @@ namespace TorroRia.Sdk
 
                 if (XmlUtils.TryFindElement(metaNode, "preDependencies", out XmlElement preDependenciesNode))
                 {
-                    foreach (XmlElement node in preDependenciesNode.ChildNodes)
+                    foreach (var node in preDependenciesNode.ChildNodes.OfType<XmlElement>())
                     {
                         if (node.Name == "preDependency")
                         {
@@ -348,7 +349,7 @@ namespace TorroRia.Sdk
 
                 if (XmlUtils.TryFindElement(metaNode, "loadAssemblies", out XmlElement loadAssembliesNode))
                 {
-                    foreach (XmlElement element in loadAssembliesNode.ChildNodes)
+                    foreach (var element in loadAssembliesNode.ChildNodes.OfType<XmlElement>())
                     {
                         if (element.Name == "loadAssembly")
                         {
@@ -359,11 +360,11 @@ namespace TorroRia.Sdk
 
                 if (XmlUtils.TryFindElement(metaNode, "dependencies", out XmlElement dependenciesNode))
                 {
-                    foreach (XmlElement groupNode in dependenciesNode.ChildNodes)
+                    foreach (var groupNode in dependenciesNode.ChildNodes.OfType<XmlElement>())
                     {
                         if (XmlUtils.GetAttributeValue(groupNode, "targetFramework").StartsWith("SnapDevelop"))
                         {
-                            foreach (XmlElement element in groupNode.ChildNodes)
+                            foreach (var element in groupNode.ChildNodes.OfType<XmlElement>())
                             {
                                 var isSelectedValue = XmlUtils.GetAttributeValue(element, "selected");
                                 var isSelected = true;
@@ -637,6 +638,9 @@ namespace TorroRia.Sdk
                             targetFrameworkNode = XmlUtils.AddElement(dependenciesNode, "group");
                             targetFrameworkNode.SetAttribute("targetFramework", "SnapDevelop" + Version);
                         }
+
+                        // IncludePackages already holds the loaded entries, so they are written anew
+                        targetFrameworkNode.IsEmpty = true;
 
                         foreach (var item in IncludePackages)
                         {

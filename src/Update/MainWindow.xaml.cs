@@ -179,12 +179,13 @@ namespace TorroRia.Update
 
         /// <summary>
         /// Starts the installer through the shell with its own folder as working directory, then
-        /// ends this process once Start reports a new process. If Start throws, the exception is
-        /// logged and a still-running process is killed.
+        /// ends this process once Start reports a new process. If that throws, the exception is
+        /// logged and a process that was started and still runs is killed.
         /// </summary>
         public void StartInstaller(string installpath, string paras)
         {
             var process = new Process();
+            var started = false;
             try
             {
                 string workingDir= Path.GetDirectoryName(installpath);
@@ -193,7 +194,8 @@ namespace TorroRia.Update
                 process.StartInfo.UseShellExecute = true;
                 process.StartInfo.WorkingDirectory = workingDir;
                 LogUtil.WriteLog(typeof(MainWindow), MethodBase.GetCurrentMethod().Name, GetProcessInfoUtils.toString(process.StartInfo));
-                if (process.Start())
+                started = process.Start();
+                if (started)
                 {
                     Environment.Exit(0);
                 }
@@ -201,7 +203,7 @@ namespace TorroRia.Update
             catch (Exception ex)
             {
                 LogUtil.WriteLog(typeof(MainWindow), MethodBase.GetCurrentMethod().Name, $"An exception occurred while executing in method, detail:{ex}");
-                if (process != null && !process.HasExited) process.Kill();
+                if (started && !process.HasExited) process.Kill();
             }
         }
 

@@ -77,7 +77,11 @@ public partial class UpdateSevice : IUpdateService
                     installerModel.Description = Lang.Installer_Update_End_Unpack;
                     await Task.Delay(200);
                     if (this.Regist(installerModel)&&WriteDistributorFlag(installerModel.InstallerModel))
+                    {
+                        installerModel.Description = Lang.Installer_Update_Install_Finish;
+                        installerModel.DownloadProgress = 100;
                         return new InstallResult(true, ResultCode.RESULT_CODE_SUCCESS);
+                    }
                 }
             }
             return new InstallResult(false, ResultCode.RESULT_CODE_ERROR_PRODUCT_UNINSTALL_FAIL);
@@ -85,12 +89,10 @@ public partial class UpdateSevice : IUpdateService
         catch (Exception e)
         {
             LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, $"Execute UpdateAsync ,exception:{e}");
-            return new InstallResult(false, ResultCode.RESULT_CODE_ERROR_PRODUCT_INSTALL_FAIL);
+            return new InstallResult(false, cancellationToken.IsCancellationRequested ? ResultCode.RESULT_CODE_ERROR_USER_CANCEL_DOWNLOAD : ResultCode.RESULT_CODE_ERROR_PRODUCT_INSTALL_FAIL);
         }
         finally
         {
-            installerModel.Description = Lang.Installer_Update_Install_Finish;
-            installerModel.DownloadProgress = 100;
             LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "End execution UpdateAsync ");
             await Task.Run(async () => { ClearFile(installerModel.InstallerModel); });
         }
@@ -173,13 +175,13 @@ public partial class UpdateSevice : IUpdateService
                     {
                         using (var file = File.Create(path))
                         {
-                            stream.CopyTo(file);
+                            await stream.CopyToAsync(file, cancellationToken);
                             await file.FlushAsync(cancellationToken);
                             installerModel.FullPath = path;
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!cancellationToken.IsCancellationRequested)
                 {
                     LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, $"Execute DownloadAsync ,exception:{e}");
                     result = false;
@@ -342,15 +344,15 @@ public partial class UpdateSevice : IUpdateService
         if (NuGetVersion.TryParse(installerModel.NewVersion, out var newVersion))
         {
             var rootKey = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            RegistryKey subKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, rootKey);
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, rootKey);
             try
             {
-                subKey = subKey.OpenSubKey($"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true);
-                if (subKey == null) return;
+                using var uninstallKey = baseKey.OpenSubKey($"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true);
+                if (uninstallKey == null) return;
 
                 string version = $"{newVersion.Major}.{newVersion.Minor}";
                 string displayName = Lang.Installer_Update_Title;
-                subKey = subKey.CreateSubKey(displayName, true);
+                using var subKey = uninstallKey.CreateSubKey(displayName, true);
                 string iconPath = Path.Combine(installerModel.InstalledDir, installerModel.Id + ".exe");
                 subKey.SetValue("DisplayIcon", iconPath); //Application ico
                 subKey.SetValue("ProductID", installerModel.Id);
@@ -415,7 +417,8 @@ public partial class UpdateSevice : IUpdateService
             var suffix = $"{"Installer"}\\{"SnapDevelop"}\\{CommonUtils.GetLanguagePrefix(Lang.Culture.Name)}\\{version.Major}.{version.Minor}";
             var registryPath = CommonUtils.GetInstallerRegistryPath() + suffix;
             var uninstallLocation = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            RegistryKey subKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, uninstallLocation).OpenSubKey(registryPath);
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, uninstallLocation);
+            using RegistryKey subKey = baseKey.OpenSubKey(registryPath);
             if (subKey == null)
             {
                 installerModel.Status = PackageStatus.Available;

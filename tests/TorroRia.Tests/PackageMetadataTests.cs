@@ -41,7 +41,7 @@ public class PackageMetadataTests
     }
 
     [Fact]
-    public void Save_KeepsChangedValuesAndDependenciesWithoutEmptyNamespace()
+    public void Save_KeepsChangedValuesAndEachDependencyOnceWithoutEmptyNamespace()
     {
         var metadata = PackageMetadata.Load(Manifest);
         metadata.Title = "New title";
@@ -52,11 +52,13 @@ public class PackageMetadataTests
         metadata.Save(path);
         var text = File.ReadAllText(path);
         var reloaded = PackageMetadata.Load(text);
+        reloaded.Save(path);
+        var savedTwice = PackageMetadata.Load(File.ReadAllText(path));
         File.Delete(path);
 
         Assert.DoesNotContain("xmlns=\"\"", text);
         Assert.Equal(("New title", "Bob"), (reloaded.Title, reloaded.Owners));
-        var included = Assert.Single(reloaded.IncludePackages);
+        var included = Assert.Single(savedTwice.IncludePackages);
         Assert.Equal(("Extra", false), (included.Id, included.IsSelected));
     }
 
