@@ -24,7 +24,7 @@ namespace TorroRia.Update
                 .SetBasePath(AppContext.BaseDirectory)
                 .AddJsonFile("appsettings.json")
                 .Build();
-            // One handler in the "Download" pipeline, built once, so that UpdateSevice hears its
+            // One handler in the "Download" pipeline, built once, so that UpdateService hears its
             // progress events.
             var progressHandler = new ProgressMessageHandler();
             var services = new ServiceCollection();
@@ -33,7 +33,7 @@ namespace TorroRia.Update
             services.AddHttpClient("Download")
                 .AddHttpMessageHandler(() => progressHandler)
                 .SetHandlerLifetime(Timeout.InfiniteTimeSpan);
-            services.AddSingleton<IUpdateService, UpdateSevice>();
+            services.AddSingleton<IUpdateService, UpdateService>();
             services.AddSingleton<InstallerUpdateViewModel>();
             Services = services.BuildServiceProvider();
 

@@ -13,7 +13,7 @@ using NuGet.Versioning;
 
 namespace TorroRia.Update;
 
-public partial class UpdateSevice : IUpdateService
+public partial class UpdateService : IUpdateService
 {
     private readonly string _updateUrl;
     private readonly string _version;
@@ -23,7 +23,7 @@ public partial class UpdateSevice : IUpdateService
     private readonly JsonSerializerOptions _options;
     private Timer _timer;
 
-    public UpdateSevice(IConfiguration configuration, IHttpClientFactory httpClientFactory, ProgressMessageHandler handler)
+    public UpdateService(IConfiguration configuration, IHttpClientFactory httpClientFactory, ProgressMessageHandler handler)
     {
         var section = configuration.GetSection("UpdateUrl");
         _updateUrl = section.Value;

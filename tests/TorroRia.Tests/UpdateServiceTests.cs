@@ -8,7 +8,7 @@ using TorroRia.Update;
 
 namespace TorroRia.Tests;
 
-public class UpdateSeviceTests
+public class UpdateServiceTests
 {
     /// <summary>Answers the service's requests inside the test.</summary>
     private class Server : HttpMessageHandler
@@ -24,18 +24,18 @@ public class UpdateSeviceTests
     }
 
     /// <summary>Opens the service's protected steps.</summary>
-    private class OpenUpdateSevice(IConfiguration configuration, IHttpClientFactory factory, ProgressMessageHandler handler)
-        : UpdateSevice(configuration, factory, handler)
+    private class OpenUpdateService(IConfiguration configuration, IHttpClientFactory factory, ProgressMessageHandler handler)
+        : UpdateService(configuration, factory, handler)
     {
         public Task<IReadOnlyList<InstallerModel>> ListAsync(InstallerUpdateViewModel model) => GetInstallerAsync<InstallerModel>(model, CancellationToken.None);
         public PackageStatus StatusOf(InstallerModel model) => GetInstallStatus(model);
     }
 
     private readonly Server _server = new();
-    private readonly OpenUpdateSevice _service;
+    private readonly OpenUpdateService _service;
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "torroria-tests", Guid.NewGuid().ToString());
 
-    public UpdateSeviceTests()
+    public UpdateServiceTests()
     {
         // Built as App builds it, with the server answered here.
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -50,8 +50,8 @@ public class UpdateSeviceTests
             .ConfigurePrimaryHttpMessageHandler(() => _server)
             .AddHttpMessageHandler(() => progressHandler)
             .SetHandlerLifetime(Timeout.InfiniteTimeSpan);
-        services.AddSingleton<OpenUpdateSevice>();
-        _service = services.BuildServiceProvider().GetRequiredService<OpenUpdateSevice>();
+        services.AddSingleton<OpenUpdateService>();
+        _service = services.BuildServiceProvider().GetRequiredService<OpenUpdateService>();
         Directory.CreateDirectory(_folder);
     }
 
