@@ -245,25 +245,25 @@ namespace TorroRia.Sdk
                 {
                     id = idNode.InnerText;
                 }
-                if (XmlUtils.TryFindElement(metaNode, "title", out XmlElement titNode))
+                if (XmlUtils.TryFindElement(metaNode, "title", out XmlElement titleNode))
                 {
-                    Title = titNode.InnerText;
+                    Title = titleNode.InnerText;
                 }
                 if (XmlUtils.TryFindElement(metaNode, "version", out XmlElement verNode))
                 {
                     Version = verNode.InnerText;
                 }
-                if (XmlUtils.TryFindElement(metaNode, "authors", out XmlElement usersNode))
+                if (XmlUtils.TryFindElement(metaNode, "authors", out XmlElement authorsNode))
                 {
-                    Authors = usersNode.InnerText;
+                    Authors = authorsNode.InnerText;
                 }
                 if (XmlUtils.TryFindElement(metaNode, "owners", out XmlElement ownersNode))
                 {
                     Owners = ownersNode.InnerText;
                 }
-                if (XmlUtils.TryFindElement(metaNode, "company", out XmlElement copponyNode))
+                if (XmlUtils.TryFindElement(metaNode, "company", out XmlElement companyNode))
                 {
-                    Company = copponyNode.InnerText;
+                    Company = companyNode.InnerText;
                 }
 
                 if (XmlUtils.TryFindElement(metaNode, "projectUrl", out XmlElement projectUrlNode))
@@ -404,9 +404,9 @@ namespace TorroRia.Sdk
                     XmlUtils.AddElement(metaNode, "id", Id);
                 }
 
-                if (XmlUtils.TryFindElement(metaNode, "title", out XmlElement titNode))
+                if (XmlUtils.TryFindElement(metaNode, "title", out XmlElement titleNode))
                 {
-                    titNode.InnerText = Title ?? "";
+                    titleNode.InnerText = Title ?? "";
                 }
                 else if (!string.IsNullOrWhiteSpace(Title))
                 {
@@ -422,9 +422,9 @@ namespace TorroRia.Sdk
                     XmlUtils.AddElement(metaNode, "version", Version);
                 }
 
-                if (XmlUtils.TryFindElement(metaNode, "authors", out XmlElement usersNode))
+                if (XmlUtils.TryFindElement(metaNode, "authors", out XmlElement authorsNode))
                 {
-                    usersNode.InnerText = Authors ?? "";
+                    authorsNode.InnerText = Authors ?? "";
                 }
                 else if (!string.IsNullOrWhiteSpace(Authors))
                 {
@@ -440,9 +440,9 @@ namespace TorroRia.Sdk
                     XmlUtils.AddElement(metaNode, "owners", Owners);
                 }
 
-                if (XmlUtils.TryFindElement(metaNode, "company", out XmlElement copponyNode))
+                if (XmlUtils.TryFindElement(metaNode, "company", out XmlElement companyNode))
                 {
-                    copponyNode.InnerText = Company ?? "";
+                    companyNode.InnerText = Company ?? "";
                 }
                 else if (!string.IsNullOrWhiteSpace(Company))
                 {

@@ -7,12 +7,12 @@ namespace TorroRia.Update
     public interface IUpdateService
     {
         //GetInstallerModelAsync
-        Task<InstallerModel> GetInstallerModelAsync(InstallerUpdateViewModel installerModel, System.Threading.CancellationToken cancellationToken);
+        Task<InstallerModel> GetInstallerModelAsync(InstallerUpdateViewModel installerUpdateViewModel, System.Threading.CancellationToken cancellationToken);
 
         //UpdateAsync an installer
-        Task<Sdk.InstallResult> UpdateAsync(InstallerUpdateViewModel installerModel, System.Threading.CancellationToken cancellationToken);
+        Task<Sdk.InstallResult> UpdateAsync(InstallerUpdateViewModel installerUpdateViewModel, System.Threading.CancellationToken cancellationToken);
 
         //DownloadAsync
-        Task<bool> DownloadAsync(InstallerUpdateViewModel installerModel, System.Threading.CancellationToken cancellationToken);
+        Task<bool> DownloadAsync(InstallerUpdateViewModel installerUpdateViewModel, System.Threading.CancellationToken cancellationToken);
     }
 }

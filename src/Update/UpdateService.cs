@@ -39,9 +39,9 @@ public partial class UpdateService : IUpdateService
         };
     }
 
-    public async Task<InstallerModel?> GetInstallerModelAsync(InstallerUpdateViewModel installerModel, CancellationToken cancellationToken)
+    public async Task<InstallerModel?> GetInstallerModelAsync(InstallerUpdateViewModel installerUpdateViewModel, CancellationToken cancellationToken)
     {
-        var result = await GetInstallerAsync<InstallerModel>(installerModel, cancellationToken);
+        var result = await GetInstallerAsync<InstallerModel>(installerUpdateViewModel, cancellationToken);
         if (result.Count>0)
         {
             var model = result[0];
@@ -50,36 +50,36 @@ public partial class UpdateService : IUpdateService
         } 
         return null;
     }
-    public async Task<InstallResult> UpdateAsync(InstallerUpdateViewModel installerModel, CancellationToken cancellationToken)
+    public async Task<InstallResult> UpdateAsync(InstallerUpdateViewModel installerUpdateViewModel, CancellationToken cancellationToken)
     {
         LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "Start executing UpdateAsync");
-        if (!CheckInstallBefore(installerModel.InstallerModel))
+        if (!CheckInstallBefore(installerUpdateViewModel.InstallerModel))
             return new InstallResult(false, ResultCode.RESULT_CODE_ERROR_UPGRADE_SNAP_RUNNING);
-        installerModel.TotalSize = GetTotalSize(installerModel.InstallerModel);
-        installerModel.TotalSize += (long)(installerModel.TotalSize * 0.4);
+        installerUpdateViewModel.TotalSize = GetTotalSize(installerUpdateViewModel.InstallerModel);
+        installerUpdateViewModel.TotalSize += (long)(installerUpdateViewModel.TotalSize * 0.4);
         try
         {
-            if (!await DownloadAndCheckAsync(installerModel, cancellationToken))
+            if (!await DownloadAndCheckAsync(installerUpdateViewModel, cancellationToken))
             {
-                installerModel.Description = Lang.Installer_Update_Download_Fail;
+                installerUpdateViewModel.Description = Lang.Installer_Update_Download_Fail;
                 return new InstallResult(false, ResultCode.RESULT_CODE_ERROR_PRODUCT_UNINSTALL_FAIL);
             }
-            if (installerModel.DownloadProgress==0)
-                installerModel.DownloadProgress = 80;
-            installerModel.Description = Lang.Installer_Update_Download_Success;
-            var sdxPath = installerModel.InstallerModel.FullPath;
+            if (installerUpdateViewModel.DownloadProgress==0)
+                installerUpdateViewModel.DownloadProgress = 80;
+            installerUpdateViewModel.Description = Lang.Installer_Update_Download_Success;
+            var sdxPath = installerUpdateViewModel.InstallerModel.FullPath;
             if (!string.IsNullOrWhiteSpace(sdxPath) && File.Exists(sdxPath))
             {
-                installerModel.Description = Lang.Installer_Update_Begin_Unpack;
-                if (UnZip(installerModel.InstallerModel, installerModel.InstallerModel.InstalledDir))
+                installerUpdateViewModel.Description = Lang.Installer_Update_Begin_Unpack;
+                if (UnZip(installerUpdateViewModel.InstallerModel, installerUpdateViewModel.InstallerModel.InstalledDir))
                 {
-                    installerModel.DownloadProgress = 95;
-                    installerModel.Description = Lang.Installer_Update_End_Unpack;
+                    installerUpdateViewModel.DownloadProgress = 95;
+                    installerUpdateViewModel.Description = Lang.Installer_Update_End_Unpack;
                     await Task.Delay(200);
-                    if (this.Regist(installerModel)&&WriteDistributorFlag(installerModel.InstallerModel))
+                    if (this.Register(installerUpdateViewModel)&&WriteDistributorFlag(installerUpdateViewModel.InstallerModel))
                     {
-                        installerModel.Description = Lang.Installer_Update_Install_Finish;
-                        installerModel.DownloadProgress = 100;
+                        installerUpdateViewModel.Description = Lang.Installer_Update_Install_Finish;
+                        installerUpdateViewModel.DownloadProgress = 100;
                         return new InstallResult(true, ResultCode.RESULT_CODE_SUCCESS);
                     }
                 }
@@ -94,7 +94,7 @@ public partial class UpdateService : IUpdateService
         finally
         {
             LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "End execution UpdateAsync ");
-            await Task.Run(async () => { ClearFile(installerModel.InstallerModel); });
+            await Task.Run(async () => { ClearFile(installerUpdateViewModel.InstallerModel); });
         }
     }
 
@@ -113,30 +113,30 @@ public partial class UpdateService : IUpdateService
         }
     }
 
-    private async Task<bool> DownloadAndCheckAsync(InstallerUpdateViewModel installerModel, CancellationToken cancellationToken)
+    private async Task<bool> DownloadAndCheckAsync(InstallerUpdateViewModel installerUpdateViewModel, CancellationToken cancellationToken)
     {
         bool result = false;
-        LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, $"The current retry times:{installerModel.RetryTime} ");
-        if(installerModel.RetryTime>3)
+        LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, $"The current retry times:{installerUpdateViewModel.RetryTime} ");
+        if(installerUpdateViewModel.RetryTime>3)
             return false;
-        if (!await DownloadAsync(installerModel, cancellationToken))
+        if (!await DownloadAsync(installerUpdateViewModel, cancellationToken))
         {
-            installerModel.RetryTime++;
-            result = await DownloadAndCheckAsync(installerModel, cancellationToken);
+            installerUpdateViewModel.RetryTime++;
+            result = await DownloadAndCheckAsync(installerUpdateViewModel, cancellationToken);
         }
         else
         {
-            installerModel.Description = Lang.Installer_Update_Update_Verify_Start;
+            installerUpdateViewModel.Description = Lang.Installer_Update_Update_Verify_Start;
             LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "Start verifying MD5");
-            if (!CheckMd5(installerModel.InstallerModel))
+            if (!CheckMd5(installerUpdateViewModel.InstallerModel))
             {
-                installerModel.RetryTime++;
-                result = await DownloadAndCheckAsync(installerModel, cancellationToken);
+                installerUpdateViewModel.RetryTime++;
+                result = await DownloadAndCheckAsync(installerUpdateViewModel, cancellationToken);
             }
             else
             {
                 result = true;
-                installerModel.Description = Lang.Installer_Update_Update_Verify_End;
+                installerUpdateViewModel.Description = Lang.Installer_Update_Update_Verify_End;
                 await Task.Delay(200);
             }
             _timer?.Dispose();
@@ -161,14 +161,14 @@ public partial class UpdateService : IUpdateService
                 File.Delete(path);
             if (!File.Exists(path))
             {
-                EventHandler<HttpProgressEventArgs> t = (sender, e) =>
+                EventHandler<HttpProgressEventArgs> progressHandler = (sender, e) =>
                 {
                     if (installerUpdateViewModel.RetryTime==0)
                         installerUpdateViewModel.DownloadProgress = (int)((double)e.BytesTransferred / installerUpdateViewModel.TotalSize * 100);
                 };
                 try
                 {
-                    _progressMessageHandler.HttpReceiveProgress += t;
+                    _progressMessageHandler.HttpReceiveProgress += progressHandler;
                     var url = $"{_updateUrl}v3/package/{installerModel.Id}/{version}/{installerModel.Id}.{version}.nupkg";
                     LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "Download Url:" + url);
                     using (var stream = await _client.GetStreamAsync(url, cancellationToken))
@@ -188,7 +188,7 @@ public partial class UpdateService : IUpdateService
                 }
                 finally
                 {
-                    _progressMessageHandler.HttpReceiveProgress -= t;
+                    _progressMessageHandler.HttpReceiveProgress -= progressHandler;
                 }
             }
             else
@@ -292,7 +292,7 @@ public partial class UpdateService : IUpdateService
 
 
 
-    public bool Regist(InstallerUpdateViewModel installerUpdateViewModel)
+    public bool Register(InstallerUpdateViewModel installerUpdateViewModel)
     {
         LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "Begin Write Registry");
         var installerModel = installerUpdateViewModel.InstallerModel;
@@ -305,10 +305,10 @@ public partial class UpdateService : IUpdateService
                 {
                     //5.write install info
                     installerModel.ExecutablePath = Path.Combine(installerModel.InstalledDir,installerModel.Id+".exe");
-                    CommonUtils.WriteInstallRegisInfo(installerModel.NewVersion, installerModel.ExecutablePath, Lang.Culture.Name, "SnapDevelop", installerModel.Id);
+                    CommonUtils.WriteInstallRegistryInfo(installerModel.NewVersion, installerModel.ExecutablePath, Lang.Culture.Name, "SnapDevelop", installerModel.Id);
                     //6.write uninstall info
                     
-                    WriteUnRegisInfo(installerModel);
+                    WriteUninstallRegistryInfo(installerModel);
                     return true;
                 }
                 catch (Exception e)
@@ -338,13 +338,13 @@ public partial class UpdateService : IUpdateService
         }
         return false;
     }
-    public void WriteUnRegisInfo(InstallerModel installerModel)
+    public void WriteUninstallRegistryInfo(InstallerModel installerModel)
     {
         //6.write uninstall info
         if (NuGetVersion.TryParse(installerModel.NewVersion, out var newVersion))
         {
-            var rootKey = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, rootKey);
+            var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             try
             {
                 using var uninstallKey = baseKey.OpenSubKey($"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true);
@@ -371,7 +371,7 @@ public partial class UpdateService : IUpdateService
         }
     }
 
-    protected async Task<IReadOnlyList<T>> GetInstallerAsync<T>(InstallerUpdateViewModel installerModel, CancellationToken cancellationToken)
+    protected async Task<IReadOnlyList<T>> GetInstallerAsync<T>(InstallerUpdateViewModel installerUpdateViewModel, CancellationToken cancellationToken)
     {
         var result = new List<T>();
         var url = $"{_updateUrl}api/v3/product/getpackages?packageType={"SDSDK-INSTALLER"}&version={_version}";
@@ -389,13 +389,13 @@ public partial class UpdateService : IUpdateService
             }
             else
             {
-                installerModel.ErrorMessage = string.Format(Lang.Installer_Update_Error_Network, Lang.Installer_Update_Title);
+                installerUpdateViewModel.ErrorMessage = string.Format(Lang.Installer_Update_Error_Network, Lang.Installer_Update_Title);
             }
         }
         catch (Exception e)
         {
             LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, $"Fail to request data. detail:{e}");
-            installerModel.ErrorMessage = string.Format(Lang.Installer_Update_Error_Network, Lang.Installer_Update_Title);
+            installerUpdateViewModel.ErrorMessage = string.Format(Lang.Installer_Update_Error_Network, Lang.Installer_Update_Title);
             return result;
         }
         LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "End GetInstallerAsync ");
@@ -416,8 +416,8 @@ public partial class UpdateService : IUpdateService
         {
             var suffix = $"{"Installer"}\\{"SnapDevelop"}\\{CommonUtils.GetLanguagePrefix(Lang.Culture.Name)}\\{version.Major}.{version.Minor}";
             var registryPath = CommonUtils.GetInstallerRegistryPath() + suffix;
-            var uninstallLocation = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, uninstallLocation);
+            var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             using RegistryKey subKey = baseKey.OpenSubKey(registryPath);
             if (subKey == null)
             {
@@ -599,13 +599,13 @@ public partial class UpdateService : IUpdateService
             !fullPath.StartsWith(basePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Package entry resolves outside the extraction directory: " + path);
     }
-    private void InitTimer(InstallerUpdateViewModel installerModel)
+    private void InitTimer(InstallerUpdateViewModel installerUpdateViewModel)
     {
         _timer?.Dispose();
         _timer = new Timer((x) =>
         {
-            if (installerModel.DownloadProgress < 90)
-                installerModel.DownloadProgress++;
+            if (installerUpdateViewModel.DownloadProgress < 90)
+                installerUpdateViewModel.DownloadProgress++;
         });
         _timer.Change(0, 3000);
     }

@@ -29,7 +29,7 @@ namespace TorroRia.Sdk.Shared.Utils
         /// <summary>
         /// Writes the install entry that the updater reads back to find the installed version
         /// </summary>
-        public static void WriteInstallRegisInfo(string version, string executablePath, string cultureName, string product, string id)
+        public static void WriteInstallRegistryInfo(string version, string executablePath, string cultureName, string product, string id)
         {
             using var key = CreateInstallKey(version, cultureName, product);
             key.SetValue("Version", version);
