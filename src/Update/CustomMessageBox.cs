@@ -114,7 +114,7 @@ namespace TorroRia.Update
 
             // Only a true result counts as confirmation; a false result from a dismissed window
             // and a null result both become Cancel.
-            if (result != null && (bool)result)
+            if (result == true)
             {
                 _dialogResult = MessageBoxResult.OK;
             }

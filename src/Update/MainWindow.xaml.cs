@@ -111,10 +111,7 @@ namespace TorroRia.Update
                             // Task.Run keeps the update off the UI thread. After the await, the
                             // code resumes on the UI thread, so the view model updates below run
                             // there.
-                            var installResult = await Task.Run(async () =>
-                            {
-                                return await service.UpdateAsync(_installerUpdateViewModel, CancellationToken.None);
-                            });
+                            var installResult = await Task.Run(() => service.UpdateAsync(_installerUpdateViewModel, CancellationToken.None));
                             // 更新失败后，继续进行前，需要判断前一步是否成功了
                             if (installResult.IsSuccessed)   // 升级成功
                             {
@@ -145,7 +142,7 @@ namespace TorroRia.Update
                         LogUtil.WriteLog(typeof(MainWindow), MethodBase.GetCurrentMethod().Name, "Prepare to exit update program ");
                         // Each argument is quoted. For example, language "en-US", version "2.1"
                         // and id "7" give "install" "en-US" "2.1" "7".
-                        string paras = $"\"{"install"}\" \"{_language}\" \"{response.NewVersion}\" \"{response.Id}\"";
+                        string paras = $"\"install\" \"{_language}\" \"{response.NewVersion}\" \"{response.Id}\"";
                         StartInstaller(installerExePath, paras);
                     }
                     else

@@ -25,8 +25,7 @@ public partial class UpdateService : IUpdateService
 
     public UpdateService(IConfiguration configuration, IHttpClientFactory httpClientFactory, ProgressMessageHandler handler)
     {
-        var section = configuration.GetSection("UpdateUrl");
-        _updateUrl = section.Value;
+        _updateUrl = configuration.GetSection("UpdateUrl").Value;
         _version = configuration.GetSection("Version").Value;
         _flag = configuration.GetSection("From").Value;
         _client = httpClientFactory.CreateClient("Download");
@@ -94,7 +93,7 @@ public partial class UpdateService : IUpdateService
         finally
         {
             LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "End execution UpdateAsync ");
-            await Task.Run(async () => { ClearFile(installerUpdateViewModel.InstallerModel); });
+            await Task.Run(() => ClearFile(installerUpdateViewModel.InstallerModel));
         }
     }
 
@@ -229,7 +228,7 @@ public partial class UpdateService : IUpdateService
 
     protected bool UnZip(string sdxPath, string destDirectoryName)
     {
-        LogUtil.    WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "Begin UnZip ");
+        LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "Begin UnZip ");
 
         var result = false;
         using (var archive = ZipFile.OpenRead(sdxPath))
@@ -259,11 +258,11 @@ public partial class UpdateService : IUpdateService
                         if (!directory.Exists)
                             directory.Create();
                         else FileUtils.DeleteAll(directory);
-                        //2.1 copy nuspec file
+                        //copy nuspec file
                         var nuspecPath = Path.Combine(directory.FullName, nugetPackage.Id + ".sdxmanifest");
                         EnsureInsideDirectory(directory.FullName, nuspecPath);
                         entry.ExtractToFile(nuspecPath, true);
-                        //2.2 copy lib
+                        //copy lib
                         foreach (var zipArchiveEntry in lib)
                         {
                             var fullName = zipArchiveEntry.FullName.Substring(4);
@@ -303,10 +302,10 @@ public partial class UpdateService : IUpdateService
             {
                 try
                 {
-                    //5.write install info
+                    //write install info
                     installerModel.ExecutablePath = Path.Combine(installerModel.InstalledDir,installerModel.Id+".exe");
                     CommonUtils.WriteInstallRegistryInfo(installerModel.NewVersion, installerModel.ExecutablePath, Lang.Culture.Name, "SnapDevelop", installerModel.Id);
-                    //6.write uninstall info
+                    //write uninstall info
                     
                     WriteUninstallRegistryInfo(installerModel);
                     return true;
@@ -340,14 +339,14 @@ public partial class UpdateService : IUpdateService
     }
     public void WriteUninstallRegistryInfo(InstallerModel installerModel)
     {
-        //6.write uninstall info
+        //write uninstall info
         if (NuGetVersion.TryParse(installerModel.NewVersion, out var newVersion))
         {
             var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
             using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             try
             {
-                using var uninstallKey = baseKey.OpenSubKey($"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true);
+                using var uninstallKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true);
                 if (uninstallKey == null) return;
 
                 string version = $"{newVersion.Major}.{newVersion.Minor}";
@@ -374,7 +373,7 @@ public partial class UpdateService : IUpdateService
     protected async Task<IReadOnlyList<T>> GetInstallerAsync<T>(InstallerUpdateViewModel installerUpdateViewModel, CancellationToken cancellationToken)
     {
         var result = new List<T>();
-        var url = $"{_updateUrl}api/v3/product/getpackages?packageType={"SDSDK-INSTALLER"}&version={_version}";
+        var url = $"{_updateUrl}api/v3/product/getpackages?packageType={PackageTypesConstants.INSTALLER}&version={_version}";
         LogUtil.WriteLog(this.GetType(), MethodBase.GetCurrentMethod()?.Name, "Begin GetInstallerAsync, url:" + url);
         try
         {
@@ -414,7 +413,7 @@ public partial class UpdateService : IUpdateService
     {
         if (NuGetVersion.TryParse(installerModel.Version, out var version))
         {
-            var suffix = $"{"Installer"}\\{"SnapDevelop"}\\{CommonUtils.GetLanguagePrefix(Lang.Culture.Name)}\\{version.Major}.{version.Minor}";
+            var suffix = $"Installer\\SnapDevelop\\{CommonUtils.GetLanguagePrefix(Lang.Culture.Name)}\\{version.Major}.{version.Minor}";
             var registryPath = CommonUtils.GetInstallerRegistryPath() + suffix;
             var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
             using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
@@ -491,7 +490,7 @@ public partial class UpdateService : IUpdateService
     }
     private bool CheckMd5(InstallerModel package)
     {
-        var path = Path.Combine(Environment.GetEnvironmentVariable("Temp"), $"SnapDevelop Installer", package.LanguagePrefix + "-" + package.Id);
+        var path = Path.Combine(Environment.GetEnvironmentVariable("Temp"), "SnapDevelop Installer", package.LanguagePrefix + "-" + package.Id);
         package.UnzipPath = path;
         if (!CheckMd5(package.FullPath, path))
         {
@@ -548,7 +547,7 @@ public partial class UpdateService : IUpdateService
                             StringBuilder stringBuilder = new StringBuilder();
                             var list = new List<string>();
                             var fileMd5 = new ConcurrentStack<string>();
-                            //2.2 copy lib
+                            //copy lib
                             foreach (var zipArchiveEntry in lib)
                             {
                                 var fullName = zipArchiveEntry.FullName.Substring(4);
@@ -559,7 +558,7 @@ public partial class UpdateService : IUpdateService
                                 {
                                     if (file.Directory != null && !file.Directory.Exists)
                                         file.Directory.Create();
-                                    Parallel.For(0, 1, param => { zipArchiveEntry.ExtractToFile(file.FullName, true); });
+                                    zipArchiveEntry.ExtractToFile(file.FullName, true);
                                     if (File.Exists(desPath))
                                         list.Add(desPath);
                                 }
